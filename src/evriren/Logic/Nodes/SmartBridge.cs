@@ -77,6 +77,16 @@ namespace evriren.Logic.Nodes
         public string name;
     }
 
+    public class ValueData<T>
+    {
+        public T value;
+
+        public ValueData(T value)
+        {
+            this.value = value;
+        }
+    }
+
 
 
 
