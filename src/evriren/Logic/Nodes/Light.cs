@@ -345,8 +345,7 @@ namespace evriren.Logic.Nodes
 
 
         /// <summary>
-        /// Copies the fields Parse needs. isReachable is not copied, so Parse writes the default of
-        /// the new object's isReachable field.
+        /// Copies the fields Parse needs, isReachable included.
         /// </summary>
         public void Update(SmartLampUpdated smartLampUpdated)
         {
@@ -358,6 +357,7 @@ namespace evriren.Logic.Nodes
             smartLampStateUpdated.white = smartLampUpdated.white;
             smartLampStateUpdated.intensity = smartLampUpdated.intensity;
             smartLampStateUpdated.temporarilyOffMask = smartLampUpdated.temporarilyOffMask;
+            smartLampStateUpdated.isReachable = smartLampUpdated.isReachable;
 
 
             this.Parse(smartLampStateUpdated);
