@@ -101,12 +101,13 @@ namespace evriren.Logic.Nodes
         {
             // Ensure all data is in from web socket to get in correct state. In case multiple values are changed scheduled the update in 5 seconds.
 
-            if (OutputBufferTimer.IsNull ())
+            var timer = OutputBufferTimer;
+            if (timer.IsNull ())
             {
-                OutputBufferTimer = new Timer(UpdateOutputsTimerExpired);
+                OutputBufferTimer = timer = new Timer(UpdateOutputsTimerExpired);
             }
 
-            OutputBufferTimer.Change(5000, Timeout.Infinite);
+            timer.Change(5000, Timeout.Infinite);
         }
 
         private void UpdateOutputsTimerExpired(object state)

@@ -267,12 +267,13 @@ namespace evriren.Logic.Nodes
         {
             // Ensure all data is in from web socket to get in correct state. In case multiple values are changed scheduled the update in 10 seconds.
 
-            if (OutputBufferTimer.IsNull())
+            var timer = OutputBufferTimer;
+            if (timer.IsNull())
             {
-                OutputBufferTimer = new Timer(UpdateOutputsTimerExpired);
+                OutputBufferTimer = timer = new Timer(UpdateOutputsTimerExpired);
             }
 
-            OutputBufferTimer.Change(10000, Timeout.Infinite);
+            timer.Change(10000, Timeout.Infinite);
         }
 
         private void UpdateOutputsTimerExpired(object state)

@@ -243,6 +243,7 @@ namespace evriren.Logic.Nodes
             // text grows until the next Connect clears it.
             StatusOutput.Value += "Connect socat: " + url + "\n";
 
+            socatProcess?.Dispose();
             socatProcess = new Process();
             socatProcess.StartInfo.FileName = "socat";
             socatProcess.StartInfo.Arguments = string.Format("-dd SSL:{0}:{1},cafile={2},commonname=smartbridge.local TCP-LISTEN:{3},bind=127.0.0.1,reuseaddr", url, port, caPath, socat_port);
