@@ -139,16 +139,16 @@ namespace evriren.Logic.Nodes
 
         private void SendCommand(JObject doc)
         {
-            int ssc;
+            int subId;
             // The selected outlet text maps to a sub id: outlets 0 to 2, 254 for all outlets, 255
             // for the whole garden.
             switch (LZInput.Value)
             {
-                case "Outlet 1": ssc = 0; break;
-                case "Outlet 2": ssc = 1; break;
-                case "Outlet 3": ssc = 2; break;
-                case "All outlets": ssc = 254; break;
-                case "Entire garden": ssc = 255; break;
+                case "Outlet 1": subId = 0; break;
+                case "Outlet 2": subId = 1; break;
+                case "Outlet 3": subId = 2; break;
+                case "All outlets": subId = 254; break;
+                case "Entire garden": subId = 255; break;
                 // An unmatched outlet choice drops the command silently.
                 default: return;
             }
@@ -156,7 +156,7 @@ namespace evriren.Logic.Nodes
             // Target fields are added last, after the handler has filled in the state fields, so
             // every message carries the current hub id and outlet.
             doc.Add("deviceId", MeshID);
-            doc.Add("subId", ssc);
+            doc.Add("subId", subId);
             // With no bridge connection the command is discarded and never queued.
             if (!smartBridge.IsNull())
                 smartBridge.Send("pribevio.smartLampGroup.state.update", doc);

@@ -531,7 +531,7 @@ namespace evriren.Logic.Nodes
                 case "internal.scenes.updated":
                     // Both scene event names carry the same list shape and rebuild the scene list
                     // text.
-                    ParseScenesUpated(data);
+                    ParseScenesUpdated(data);
                     break;
 
                 case "inlite.lightZone.updated":
@@ -591,7 +591,7 @@ namespace evriren.Logic.Nodes
             GenerateGardenStructure();
         }
 
-        void ParseScenesUpated(JToken data)
+        void ParseScenesUpdated(JToken data)
         {
             var scenes = data.ToObject<List<SceneUpdated>>();
             // One line per scene, such as "3: Evening\n" for scene number 3 named Evening; an
