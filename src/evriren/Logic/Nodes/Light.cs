@@ -368,7 +368,7 @@ namespace evriren.Logic.Nodes
         {
             // A channel whose bit is set in the off mask reports 0, whatever level the bridge
             // sends for it.
-            var flags = (LampFlags)smartLampsStateUpdate.temporarilyOffMask;
+            var flags = smartLampsStateUpdate.temporarilyOffMask;
 
             if ((flags & LampFlags.R) != 0)
             {

@@ -168,16 +168,14 @@ namespace evriren.Logic.Nodes
                 // ValueSet can fire without a value, so only a present scene number is sent; a
                 // bridge that is not open drops the message silently in Send.
                 if (!ActivateSceneInput.HasValue) return;
-                ValueData<byte> data = new ValueData<byte>(ActivateSceneInput.Value);
-                Send("inlite.scene.activate", data);
+                Send("inlite.scene.activate", new ValueData<byte>(ActivateSceneInput.Value));
             };
 
             DeactivateSceneInput = typeService.CreateByte("BYTE", "DeactivateScene", 0);
             DeactivateSceneInput.ValueSet += (e, a) =>
             {
                 if (!DeactivateSceneInput.HasValue) return;
-                ValueData<byte> data = new ValueData<byte>(DeactivateSceneInput.Value);
-                Send("inlite.scene.deactivate", data);
+                Send("inlite.scene.deactivate", new ValueData<byte>(DeactivateSceneInput.Value));
             };
 
             // The same port type name is registered by MeshDevice, so bridge output and device
@@ -351,8 +349,7 @@ namespace evriren.Logic.Nodes
             Disconnect();
             // Ten seconds between attempts; the retry runs on the scheduler, not on the thread
             // that saw the failure.
-            var time = new TimeSpan(0, 0, 0, 10);
-            schedulerService.InvokeIn(time, () => { Connect(); });
+            schedulerService.InvokeIn(new TimeSpan(0, 0, 0, 10), () => { Connect(); });
         }
 
         private void ConnectWebsocket(string url, int port, bool tls, string caPath)
@@ -385,8 +382,6 @@ namespace evriren.Logic.Nodes
                 webSocket = new WebSocket(String.Format("wss://{0}:{1}", HostNameInput.Value, port), "", null, new List<KeyValuePair<string, string>>() { new KeyValuePair<string, string>("Authentication", "gira:" + TokenInput.Value) }, "", "", WebSocketVersion.None, null, SslProtocols.Tls12 | SslProtocols.Tls13);
 
                 ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) {
-                    var trusted_cert = trustedRootCertificate.Thumbprint;
-
                     //Remove hostname and name checking, this should be handled by the caller depending on application
                     sslPolicyErrors &= ~SslPolicyErrors.RemoteCertificateNameMismatch;
                     sslPolicyErrors &= ~SslPolicyErrors.RemoteCertificateChainErrors;
@@ -411,7 +406,7 @@ namespace evriren.Logic.Nodes
 
                     // The last chain element is the root, and it must have exactly the thumbprint
                     // of the shipped CA certificate.
-                    if (chain.ChainElements[chain.ChainElements.Count - 1].Certificate.Thumbprint != trusted_cert)
+                    if (chain.ChainElements[chain.ChainElements.Count - 1].Certificate.Thumbprint != trustedRootCertificate.Thumbprint)
                     {
                         return false;
                     }
@@ -441,9 +436,7 @@ namespace evriren.Logic.Nodes
                     var data = messageJSON.GetValue("data");
                     if (data.IsNull() || (data.Type != JTokenType.Array && data.Type != JTokenType.Object)) return;
 
-                    var eventTypeString = eventType.ToString();
-
-                    ParseEvent(eventTypeString, data);
+                    ParseEvent(eventType.ToString(), data);
 
                 }
                 catch (Exception)
@@ -471,17 +464,14 @@ namespace evriren.Logic.Nodes
 
         public void Send(string eid, object data)
         {
-            JToken d = JToken.FromObject(data);
             JObject send_data = new JObject();
 
             send_data.Add("event", eid);
-            send_data.Add("data", d);
+            send_data.Add("data", JToken.FromObject(data));
 
             // The envelope is always {"event": eid, "data": data}, the same shape parsed on
             // receive.
-            string o = JsonConvert.SerializeObject(send_data, Newtonsoft.Json.Formatting.Indented);
-
-            Send(o);
+            Send(JsonConvert.SerializeObject(send_data, Newtonsoft.Json.Formatting.Indented));
         }
 
         public void Send(string message)
