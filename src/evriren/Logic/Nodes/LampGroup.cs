@@ -80,7 +80,7 @@ namespace evriren.Logic.Nodes
                 if (!On.HasValue) return;
                 JObject doc = new JObject();
                 int onMask = On.Value ? 31 : 0;
-                int offMask = On.Value ? 0 : 16;
+                int offMask = On.Value ? 0 : (int)LampFlags.I;
                 doc.Add("turnTemporarilyOnMask", onMask);
                 doc.Add("turnTemporarilyOffMask", offMask);
                 SendCommand(doc);

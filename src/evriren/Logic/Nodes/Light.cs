@@ -117,9 +117,8 @@ namespace evriren.Logic.Nodes
 
                 var deviceDoc = new JObject();
 
-                // On sets five bits in the on mask and clears nothing. Off sets a single bit in
-                // the off mask. Parse reads that same bit as LampFlags.I to decide the on/off
-                // status.
+                // On sets five bits in the on mask and clears nothing. Off sets the LampFlags.I bit
+                // in the off mask, which Parse reads to decide the on/off status.
                 int flagsOn, flagsOff;
 
                 if (On.Value)
@@ -130,7 +129,7 @@ namespace evriren.Logic.Nodes
                 else
                 {
                     flagsOn = 0;
-                    flagsOff = 16;
+                    flagsOff = (int)LampFlags.I;
                 }
 
                 deviceDoc.Add("turnTemporarilyOnMask", flagsOn);
